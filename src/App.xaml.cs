@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace CyriNia;
+
+public partial class App : Application
+{
+}
