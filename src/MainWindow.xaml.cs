@@ -1,11 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Reflection;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
@@ -46,7 +43,6 @@ public partial class MainWindow : Window
     private const string LoginUrl = "https://portal.example/login";
     private const string VersionUrl = "https://portal.example/api/tool/version";
     private const string UA = "Mozilla/5.0 (Windows NT 10.0; Win64; x64) CyriNia";
-    private const string Domain = "TELDARIA-it/login";
 
     private static readonly DateTime Epoch = new(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
@@ -202,7 +198,7 @@ public partial class MainWindow : Window
         // Example: unix 1000 gives 1000 % 30 = 10, so remaining is 20. The value is always between
         // 1 and 30, which matches the range of the Countdown bar.
         var remaining = 30 - (int)(unix % 30);
-        var token = $"{_id}:{Code(_secret, unix)}";
+        var token = $"{_id}:{Totp.Code(_secret, unix)}";
 
         UserText.Text = _id;
         TokenText.Text = token;
@@ -227,7 +223,7 @@ public partial class MainWindow : Window
         if (_id.Length == 0 || _secret.Length == 0) return null;
         // The code is computed again from the clock rather than read from TokenText, so a copy
         // made right after a window boundary gets the current code.
-        return $"{_id}:{Code(_secret, (long)NowUnix())}";
+        return $"{_id}:{Totp.Code(_secret, (long)NowUnix())}";
     }
 
     private void Copy_Click(object sender, RoutedEventArgs e)
@@ -296,69 +292,5 @@ public partial class MainWindow : Window
         // "version": 3 returns null.
         var m = Regex.Match(json, "\"" + Regex.Escape(key) + "\"\\s*:\\s*\"([^\"]*)\"");
         return m.Success ? m.Groups[1].Value : null;
-    }
-
-    // ---------------------------------------------------------------------
-    // Token
-    // ---------------------------------------------------------------------
-    private static string Code(string secret, long unixSeconds)
-    {
-        try
-        {
-            var key = Base32(secret);
-            // The counter is the number of 30 s steps since the epoch, and it is written
-            // big-endian into 8 bytes before the domain bytes are appended.
-            var counter = BitConverter.GetBytes(unixSeconds / 30);
-            if (BitConverter.IsLittleEndian) Array.Reverse(counter);
-            var domain = Encoding.ASCII.GetBytes(Domain);
-            var msg = new byte[counter.Length + domain.Length];
-            Buffer.BlockCopy(counter, 0, msg, 0, counter.Length);
-            Buffer.BlockCopy(domain, 0, msg, counter.Length, domain.Length);
-            using var hmac = new HMACSHA256(key);
-            var hash = hmac.ComputeHash(msg);
-            // The low nibble of the last byte gives an offset from 0 to 15, so o + 3 is at most
-            // 18, which is inside the 32-byte SHA-256 hash.
-            var o = hash[^1] & 0x0F;
-            // Masking the top byte with 0x7F keeps bin non-negative, so the % below yields 0 to
-            // 999999.
-            var bin = ((hash[o] & 0x7F) << 24)
-                    | ((hash[o + 1] & 0xFF) << 16)
-                    | ((hash[o + 2] & 0xFF) << 8)
-                    | (hash[o + 3] & 0xFF);
-            return (bin % 1000000).ToString("D6");
-        }
-        catch
-        {
-            // Any exception, such as a key that HMACSHA256 rejects, shows as question marks
-            // instead of failing the tick.
-            return "??????";
-        }
-    }
-
-    private static byte[] Base32(string s)
-    {
-        const string alphabet = "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567";
-        s = s.TrimEnd('=').ToUpperInvariant();
-        int bits = 0, buffer = 0;
-        var bytes = new List<byte>();
-        foreach (var c in s)
-        {
-            var val = alphabet.IndexOf(c);
-            // Characters outside the alphabet, including spaces, are skipped instead of raising an
-            // error.
-            if (val < 0) continue;
-            // Only the low bits of buffer are ever read back, so high bits lost when the shift
-            // overflows do not change the output.
-            buffer = (buffer << 5) | val;
-            bits += 5;
-            if (bits >= 8)
-            {
-                bits -= 8;
-                bytes.Add((byte)((buffer >> bits) & 0xFF));
-            }
-        }
-        // Every 8 characters give 40 bits, which is 5 bytes. Leftover bits under 8 are dropped, so
-        // 10 characters give 6 bytes.
-        return bytes.ToArray();
     }
 }
