@@ -71,7 +71,7 @@ public partial class MainWindow : Window
     }
 
     // ---------------------------------------------------------------------
-    // Config (%AppData%\brose-it\login.cfg: id=<login id>, secret=<base32>).
+    // Config (%AppData%\teldaria-it\login.cfg: id=<login id>, secret=<base32>).
     // ---------------------------------------------------------------------
     private static string CfgPath()
     {
